@@ -1,0 +1,33 @@
+using TMPro;
+using UnityEngine;
+
+public class VersionText : MonoBehaviour
+{
+    public TextMeshProUGUI VersionTextLabel;
+
+    void Start()
+    {
+        VersionTextLabel.text = "PRIVEDEX UPDATE TOOL (VER " + Application.version + ")";
+    }
+
+    private void OnEnable()
+    {
+        ModelManager.Instance.DeviceType.UpdateAction += UpdateDeviceType;
+    }
+    private void OnDisable()
+    {
+        ModelManager.Instance.DeviceType.UpdateAction -= UpdateDeviceType;
+    }
+
+    void UpdateDeviceType(ModelManager.DEVICE_TYPE deviceType)
+    {
+        if (deviceType.name == "common")
+        {
+            VersionTextLabel.text = "PRIVEDEX UPDATE TOOL (VER " + Application.version + ")";
+        }
+        else
+        {
+            VersionTextLabel.text = "PRIVEDEX Tool For " + deviceType.desc + " (VER " + Application.version + ")";
+        }
+    }
+}
