@@ -46,6 +46,14 @@ public class UnityTitleBar : MonoBehaviour
 
     public void ToggleMaximizeRestore()
     {
+        if (MaximizeButton.activeSelf)
+        {
+            OnMaximizeClick();
+        }
+        else
+        {
+            OnSmallClick();
+        }
     }
 
     public void OnCloseClick()
