@@ -47,7 +47,7 @@ static class Program
         return Regex.Replace(text ?? "", "<[^>]*>", "");
     }
 
-    static int Main()
+    static void Main()
     {
         PlayerLoop.MainThread = Thread.CurrentThread;
         new GameObject("Logger").AddComponent<Logger>();
@@ -161,6 +161,7 @@ static class Program
             Thread.Sleep(15);
         }
         PlayerLoop.Quit();
-        return 0;
+        // As a player does, end the process here: Mono's own teardown may wait on threads that src/ left running.
+        Environment.Exit(0);
     }
 }
