@@ -78,13 +78,14 @@ abstract class Child : IDisposable
 // The program, its persistent folder new unless given, its URL setting pointed at this machine.
 sealed class Player : Child
 {
+    public static readonly string Folder = Path.Combine(Root, "Player/bin", Path.GetFileName(Path.GetDirectoryName(Path.GetDirectoryName(new Uri(typeof(Child).Assembly.CodeBase).LocalPath))), "net48");
     public readonly string Data;
 
     public Player(int serverPort, string data = null) : this(data ?? Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName, serverPort)
     {
     }
 
-    Player(string data, int serverPort) : base("mono", Path.Combine(Root, "Player/bin", Path.GetFileName(Path.GetDirectoryName(Path.GetDirectoryName(new Uri(typeof(Child).Assembly.CodeBase).LocalPath))), "net48/Player.exe"), start =>
+    Player(string data, int serverPort) : base("mono", Path.Combine(Folder, "Player.exe"), start =>
     {
         start.EnvironmentVariables["UNITY_PERSISTENT_DATA_PATH"] = data;
         start.EnvironmentVariables["UNITY_URL_REWRITE"] = $"https://patch-storage.example=http://127.0.0.1:{serverPort}";

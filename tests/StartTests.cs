@@ -25,7 +25,7 @@ public class StartTests
         player.WaitFor("> update: that button is not showing");
         Assert.Equal(0, player.Quit("quit"));
         Assert.Contains("[Log] OnApplicationQuit", player.Output);
-        Assert.Contains("[Log] OnApplicationQuit", File.ReadAllText(Path.Combine(Child.Root, "Player/bin/Debug/net48/Player_Data/log.txt")));
+        Assert.Contains("[Log] OnApplicationQuit", File.ReadAllText(Path.Combine(Player.Folder, "Player_Data/log.txt")));
     }
 
     [Theory]
