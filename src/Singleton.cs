@@ -31,8 +31,8 @@ public class Singleton<T> : MonoBehaviour where T : MonoBehaviour
                         GameObject singleton = new GameObject();
                         instance = singleton.AddComponent<T>();
                         singleton.name = typeof(T).ToString() + " (Singleton)";
-                        DontDestroyOnLoad(singleton);
                     }
+                    DontDestroyOnLoad(instance.gameObject);
                 }
 
                 return instance;

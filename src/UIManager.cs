@@ -565,14 +565,19 @@ public class UIManager : Singleton<UIManager>
 
                 Task.Delay(1000).Wait();
                 var ymodem = new YModemSender(serial, "Course DB");
-                if (ymodem.Send(filepath) == false)
+                try
                 {
-                    Debug.Log("error");
-                    return false;
+                    if (ymodem.Send(filepath) == false)
+                    {
+                        Debug.Log("error");
+                        return false;
+                    }
                 }
-
-                // 4. 시리얼 포트 닫기
-                serial.Close();
+                finally
+                {
+                    // 4. 시리얼 포트 닫기
+                    serial.Close();
+                }
             }
 
             if (YModemSender.IsStop)
@@ -598,14 +603,19 @@ public class UIManager : Singleton<UIManager>
 
                 Task.Delay(1000).Wait();
                 var ymodem0 = new YModemSender(serial0, "IMG");
-                if (ymodem0.Send(filepath0) == false)
+                try
                 {
-                    Debug.Log("error");
-                    return false;
+                    if (ymodem0.Send(filepath0) == false)
+                    {
+                        Debug.Log("error");
+                        return false;
+                    }
                 }
-
-                // 4. 시리얼 포트 닫기
-                serial0.Close();
+                finally
+                {
+                    // 4. 시리얼 포트 닫기
+                    serial0.Close();
+                }
             }
 
             if (YModemSender.IsStop)
@@ -631,14 +641,19 @@ public class UIManager : Singleton<UIManager>
 
                 Task.Delay(1000).Wait();
                 var ymodem = new YModemSender(serial, "Firmware");
-                if (ymodem.Send(filepath) == false)
+                try
                 {
-                    Debug.Log("error");
-                    return false;
+                    if (ymodem.Send(filepath) == false)
+                    {
+                        Debug.Log("error");
+                        return false;
+                    }
                 }
-
-                // 4. 시리얼 포트 닫기
-                serial.Close();
+                finally
+                {
+                    // 4. 시리얼 포트 닫기
+                    serial.Close();
+                }
             }
 
             if (YModemSender.IsStop)
@@ -653,7 +668,7 @@ public class UIManager : Singleton<UIManager>
 
         yield return new WaitUntil(() => task.IsCompleted);
 
-        if (task.IsFaulted || !task.Result)
+        if (task.IsFaulted || (!task.Result && !YModemSender.IsStop))
         {
             if (!task.IsFaulted)
             {

@@ -202,13 +202,6 @@ public class VersionDownloader : MonoBehaviour
             Directory.CreateDirectory(fullPath);
         }
 
-        string[] files = Directory.GetFiles(fullPath, ext);
-        foreach (var file in files)
-        {
-            File.Delete(file);
-            Debug.Log("Deleted: " + file);
-        }
-
         using (UnityWebRequest www = UnityWebRequest.Get(fileUrl))
         {
             www.downloadHandler = new DownloadHandlerBuffer();
@@ -232,6 +225,13 @@ public class VersionDownloader : MonoBehaviour
                 Debug.LogError("ZIP 다운로드 실패: " + www.error);
                 onCompleted(false);
                 yield break;
+            }
+
+            string[] files = Directory.GetFiles(fullPath, ext);
+            foreach (var file in files)
+            {
+                File.Delete(file);
+                Debug.Log("Deleted: " + file);
             }
 
             FileUtil.WriteAllBytes(www.downloadHandler.data, $"{PATCH_FOLDER_NAME}/" + path + "/" + targetFile);

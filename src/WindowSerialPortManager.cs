@@ -63,6 +63,7 @@ public class WindowSerialPortManager : MonoBehaviour
             {
                 using (SerialPort port = new SerialPort(portName))
                 { // 매우 중요
+                    port.ReadTimeout = 500;
                     port.Open();
 
                     if (port.IsOpen)

@@ -72,6 +72,8 @@ public class DeviceTests
         }
         player.WaitFor("| Update Error / Try Again", 20, onScreen: true);
         Assert.Contains("buttons: FinishCenter Maximize", player.Screen);
+        Assert.DoesNotContain("/dev/pts/", player.OpenFiles());
+        Assert.Equal(unplug, player.Output.Contains("[Error] False"));
         Assert.False(Directory.Exists(device.Store));
         Assert.Equal(0, player.Quit("finish"));
     }

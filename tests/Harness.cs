@@ -99,6 +99,15 @@ sealed class Player : Child
         process.StandardInput.WriteLine(command);
     }
 
+    // The files the program holds open, as ls lists them.
+    public string OpenFiles()
+    {
+        var ls = Process.Start(new ProcessStartInfo("ls", $"-l /proc/{process.Id}/fd") { UseShellExecute = false, RedirectStandardOutput = true });
+        string list = ls.StandardOutput.ReadToEnd();
+        ls.WaitForExit();
+        return list;
+    }
+
     public int Quit(string command)
     {
         Send(command);

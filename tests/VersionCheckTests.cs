@@ -63,6 +63,7 @@ public class VersionCheckTests
         using var player = new Player(server.Port);
         player.WaitFor("ZIP 다운로드 실패: HTTP/1.1 404");
         player.WaitFor("| Network not found / Please connect to the network and use it.");
+        Assert.Equal(new[] { "7000i_1.0.0.img" }, Directory.GetFiles(Path.Combine(player.Data, "patch4/image_7000i")).Select(Path.GetFileName));
         player.WaitFor("| Firmware Ver 1.0.1 / latest version (1.0.0)");
         player.WaitFor("| Error : Check your network", onScreen: true);
         Assert.Contains("\"1.0.0\"", File.ReadAllText(Path.Combine(player.Data, "fw_info4.json")));
