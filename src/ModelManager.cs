@@ -15,8 +15,8 @@ public class ModelManager : Singleton<ModelManager>
     public Model<DEVICE_TYPE> DeviceType = new();
     public Model<Root> LocalVersion = new();
     public Model<VersionInfo> LocalVersionInfoDB = new();
-    public Model<VersionInfo> DeviceVerionInfoFirmware = new();
-    public Model<VersionInfo> DeviceVerionInfoImage = new();
+    public Model<VersionInfo> DeviceVersionInfoFirmware = new();
+    public Model<VersionInfo> DeviceVersionInfoImage = new();
     public Model<VersionInfo> DeviceVersionInfoDB = new();
     public Model<bool> IsNetwork = new();
     public Model<ProgressData> ProgressData = new();

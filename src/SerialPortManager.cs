@@ -202,9 +202,9 @@ public class SerialPortManager
                                     device_image_version_info.current_version = result[1];
                                     device_file_version_info.current_version = result[2];
 
-                                    Singleton<ModelManager>.Instance.DeviceVerionInfoImage.Set(device_image_version_info);
+                                    Singleton<ModelManager>.Instance.DeviceVersionInfoImage.Set(device_image_version_info);
                                     Singleton<ModelManager>.Instance.DeviceVersionInfoDB.Set(device_file_version_info);
-                                    Singleton<ModelManager>.Instance.DeviceVerionInfoFirmware.Set(device_firmware_version_info);
+                                    Singleton<ModelManager>.Instance.DeviceVersionInfoFirmware.Set(device_firmware_version_info);
 
                                 }
 

@@ -57,7 +57,7 @@ public class UIManager : Singleton<UIManager>
     private void OnEnable()
     {
         ModelManager.Instance.DeviceType.UpdateAction += UpdateDeviceType;
-        ModelManager.Instance.DeviceVerionInfoFirmware.UpdateAction += OnDeviceVersionUpdate;
+        ModelManager.Instance.DeviceVersionInfoFirmware.UpdateAction += OnDeviceVersionUpdate;
         ModelManager.Instance.LocalVersion.UpdateAction += OnLocalVersionUpdate;
         ModelManager.Instance.IsNetwork.UpdateAction += OnNetworkUpdate;
         ModelManager.Instance.ProgressData.UpdateAction += OnProgressUpdate;
@@ -67,7 +67,7 @@ public class UIManager : Singleton<UIManager>
     {
 
         ModelManager.Instance.DeviceType.UpdateAction -= UpdateDeviceType;
-        ModelManager.Instance.DeviceVerionInfoFirmware.UpdateAction -= OnDeviceVersionUpdate;
+        ModelManager.Instance.DeviceVersionInfoFirmware.UpdateAction -= OnDeviceVersionUpdate;
         ModelManager.Instance.LocalVersion.UpdateAction -= OnLocalVersionUpdate;
         ModelManager.Instance.IsNetwork.UpdateAction -= OnNetworkUpdate;
         ModelManager.Instance.ProgressData.UpdateAction -= OnProgressUpdate;
@@ -365,8 +365,8 @@ public class UIManager : Singleton<UIManager>
         var LocalVersion = ModelManager.Instance.LocalVersion.Get();
         var LocalDBVersion = ModelManager.Instance.LocalVersionInfoDB.Get();
         var DeviceDBVersion = ModelManager.Instance.DeviceVersionInfoDB.Get();
-        var DeviceFirmwareVersion = ModelManager.Instance.DeviceVerionInfoFirmware.Get();
-        var DeviceIMGVersion = ModelManager.Instance.DeviceVerionInfoImage.Get();
+        var DeviceFirmwareVersion = ModelManager.Instance.DeviceVersionInfoFirmware.Get();
+        var DeviceIMGVersion = ModelManager.Instance.DeviceVersionInfoImage.Get();
 
 
 

@@ -109,9 +109,9 @@ public class VersionDownloader : MonoBehaviour
             Debug.Log("받은db JSON: " + jsonText);
             VersionInfo webVersionInfoDB = JsonUtility.FromJson<VersionInfo>(jsonText);
             VersionInfo localVersionInfoDB = ModelManager.Instance.LocalVersionInfoDB.Get();
-            bool IsUpateNeedDB = VersionInfo.GetVersion(webVersionInfoDB.current_version) > VersionInfo.GetVersion(localVersionInfoDB.current_version) || webVersionInfoDB.file_url != localVersionInfoDB.file_url; // 버전 비교
+            bool IsUpdateNeedDB = VersionInfo.GetVersion(webVersionInfoDB.current_version) > VersionInfo.GetVersion(localVersionInfoDB.current_version) || webVersionInfoDB.file_url != localVersionInfoDB.file_url; // 버전 비교
                                                                                                                                                                          //db
-            if (IsUpateNeedDB)
+            if (IsUpdateNeedDB)
             {
                 Debug.Log("새로운 버전이 있습니다. 업데이트 필요.");
                 yield return StartCoroutine(DownloadFile(webVersionInfoDB.file_url, webVersionInfoDB.file_name, "db", "*.db", (bool ret) =>
@@ -126,7 +126,7 @@ public class VersionDownloader : MonoBehaviour
             if (IsPatchOk)
             {
                 ModelManager.Instance.LocalVersionInfoDB.Set(webVersionInfoDB);
-                if (IsUpateNeedDB)
+                if (IsUpdateNeedDB)
                 {
                     FileUtil.writeStringToFile(jsonText, DB_VER_FILE_NAME);
                 }
