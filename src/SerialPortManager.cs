@@ -178,7 +178,7 @@ public class SerialPortManager
 
                                 Singleton<ModelManager>.Instance.DeviceType.Set(deviceType);
 
-                                VersionInfo device_file_version_info = new VersionInfo();
+                                VersionInfo device_db_version_info = new VersionInfo();
 
 
                                 //정규식
@@ -200,10 +200,10 @@ public class SerialPortManager
 
                                     device_firmware_version_info.current_version = result[0];
                                     device_image_version_info.current_version = result[1];
-                                    device_file_version_info.current_version = result[2];
+                                    device_db_version_info.current_version = result[2];
 
                                     Singleton<ModelManager>.Instance.DeviceVersionInfoImage.Set(device_image_version_info);
-                                    Singleton<ModelManager>.Instance.DeviceVersionInfoDB.Set(device_file_version_info);
+                                    Singleton<ModelManager>.Instance.DeviceVersionInfoDB.Set(device_db_version_info);
                                     Singleton<ModelManager>.Instance.DeviceVersionInfoFirmware.Set(device_firmware_version_info);
 
                                 }

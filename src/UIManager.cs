@@ -589,23 +589,23 @@ public class UIManager : Singleton<UIManager>
             {
                 Debug.Log("5");
                 var DeviceType = ModelManager.Instance.DeviceType.Get();
-                string filepath0 = FileUtil.GetPathFileType("patch4/image_" + DeviceType.name, "*.img");
+                string filepath = FileUtil.GetPathFileType("patch4/image_" + DeviceType.name, "*.img");
 
                 // YMODEM으로 전송
 
                 // 2. SerialPort 준비
-                var serial0 = new SerialPortManager();
-                serial0.Open(portName: SerialPortManager.defaultPortName, baudRate: 921600);
+                var serial = new SerialPortManager();
+                serial.Open(portName: SerialPortManager.defaultPortName, baudRate: 921600);
 
                 Task.Delay(1000).Wait();
                 byte[] data = System.Text.Encoding.UTF8.GetBytes("###2");
-                serial0.Write(data, 0, data.Length);
+                serial.Write(data, 0, data.Length);
 
                 Task.Delay(1000).Wait();
-                var ymodem0 = new YModemSender(serial0, "IMG");
+                var ymodem = new YModemSender(serial, "IMG");
                 try
                 {
-                    if (ymodem0.Send(filepath0) == false)
+                    if (ymodem.Send(filepath) == false)
                     {
                         Debug.Log("error");
                         return false;
@@ -614,7 +614,7 @@ public class UIManager : Singleton<UIManager>
                 finally
                 {
                     // 4. 시리얼 포트 닫기
-                    serial0.Close();
+                    serial.Close();
                 }
             }
 

@@ -13,10 +13,10 @@ public class VersionDownloader : MonoBehaviour
     public const string PATCH_FOLDER_NAME = "patch4";
     private IEnumerator Start()
     {
-        string fwFileLoadPath = FileUtil.readStringFromFile(FW_VER_FILE_NAME);
-        string dbFileLoadpath = FileUtil.readStringFromFile(DB_VER_FILE_NAME);
+        string fwFileText = FileUtil.readStringFromFile(FW_VER_FILE_NAME);
+        string dbFileText = FileUtil.readStringFromFile(DB_VER_FILE_NAME);
 
-        if (string.IsNullOrEmpty(fwFileLoadPath) || string.IsNullOrEmpty(dbFileLoadpath))
+        if (string.IsNullOrEmpty(fwFileText) || string.IsNullOrEmpty(dbFileText))
         {
             yield return StartCoroutine(FileUtil.CoReadStreamingAsset(FW_VER_FILE_NAME, OnFileLoaded));
             yield return StartCoroutine(FileUtil.CoReadStreamingAsset(DB_VER_FILE_NAME, OnFileLoaded));
@@ -40,12 +40,12 @@ public class VersionDownloader : MonoBehaviour
             StartCoroutine(DownloadJson());
             yield break;
         }
-        ModelManager.Instance.LocalVersion.Set(JsonUtility.FromJson<Root>(fwFileLoadPath));
+        ModelManager.Instance.LocalVersion.Set(JsonUtility.FromJson<Root>(fwFileText));
         if(ModelManager.Instance.DeviceType.Get().name == "common")
         {
             ModelManager.Instance.DeviceType.Set(ModelManager.Instance.DeviceType.Get());
         }
-        ModelManager.Instance.LocalVersionInfoDB.Set(JsonUtility.FromJson<VersionInfo>(dbFileLoadpath));
+        ModelManager.Instance.LocalVersionInfoDB.Set(JsonUtility.FromJson<VersionInfo>(dbFileText));
 
         StartCoroutine(DownloadJson());
 
