@@ -42,7 +42,7 @@ public class YModemSender
         byte[] startBlock = new byte[PacketSize];
         string header = $"{fileName}\0{fileLength}";
         System.Text.Encoding.ASCII.GetBytes(header, 0, header.Length, startBlock, 0);
-        SendPacket(0x01, blockNumber, startBlock);
+        SendPacket(SOH, blockNumber, startBlock);
         if (!WaitReceiver(ACK))
         {
             return false;
@@ -69,7 +69,7 @@ public class YModemSender
             for (int i = size; i < chunk.Length; i++)
                 chunk[i] = 0x1A;
 
-            SendPacket(0x02, blockNumber, chunk);
+            SendPacket(STX, blockNumber, chunk);
             if (!WaitReceiver(ACK))
             {
                 return false;
@@ -107,7 +107,7 @@ public class YModemSender
 
         // Step 6: 빈 블록 전송 (전송 종료 알림)
         byte[] dummyBlock = new byte[PacketSize];
-        SendPacket(0x01, 0, dummyBlock);
+        SendPacket(SOH, 0, dummyBlock);
         return WaitReceiver(ACK);
     }
 
