@@ -66,8 +66,7 @@ public static class FileUtil
         string path = pathForDocumentsFile(filename);
         if (File.Exists(path))
         {
-            var bytes = File.ReadAllBytes(path);
-            return bytes;
+            return File.ReadAllBytes(path);
         }
         return null;
     }
@@ -78,8 +77,7 @@ public static class FileUtil
         {
             FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read);
             StreamReader sr = new StreamReader(fs);
-            string str = null;
-            str = sr.ReadToEnd();
+            string str = sr.ReadToEnd();
             sr.Close();
             fs.Close();
             return str;

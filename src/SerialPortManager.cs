@@ -194,7 +194,6 @@ public class SerialPortManager
                                 //펌웨어 정보 회신 처리
                                 if (result.Count == 3)
                                 {
-                                    var vFirmware = new Root();
                                     var device_firmware_version_info = new VersionInfo();
                                     var device_image_version_info = new VersionInfo();
 

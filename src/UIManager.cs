@@ -336,7 +336,7 @@ public class UIManager : Singleton<UIManager>
         }
 
 
-        ProgressBar.fillAmount = (float)1 * progress.Progress / progress.TotalProgress;
+        ProgressBar.fillAmount = (float)progress.Progress / progress.TotalProgress;
     }
 
     void OnLocalVersionUpdate(Root LocalVersion)

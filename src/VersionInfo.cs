@@ -21,7 +21,7 @@ public class VersionInfo
         {
             if (vers[i] == "0")
                 continue;
-            retver = retver + (long.Parse(vers[i]) * (long)Mathf.Pow(100f, (float)(vers.Length - i - 1)));
+            retver = retver + (long.Parse(vers[i]) * (long)Mathf.Pow(100f, vers.Length - i - 1));
         }
         return retver;
     }
