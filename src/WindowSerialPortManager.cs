@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO.Ports;
 using System.Threading;
 using UnityEngine;
-using static UnityEngine.CullingGroup;
 
 public class WindowSerialPortManager : MonoBehaviour
 {

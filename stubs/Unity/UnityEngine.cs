@@ -412,10 +412,6 @@ namespace UnityEngine
         public static T FromJson<T>(string json) => Newtonsoft.Json.JsonConvert.DeserializeObject<T>(json);
     }
 
-    public class CullingGroup
-    {
-    }
-
     // The engine's frame loop: the start runs Frame() until Quitting, then Quit().
     internal static class PlayerLoop
     {
