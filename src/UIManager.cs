@@ -90,10 +90,10 @@ public class UIManager : Singleton<UIManager>
             Texture2D tex = new Texture2D(2, 2); // 크기는 로드되면서 자동 조정됨
             tex.LoadImage(fileData);
 
-            // 2. Sprite로 변환
+            // Sprite로 변환
             Sprite sprite = Sprite.Create(tex, new Rect(0, 0, tex.width, tex.height), new Vector2(0.5f, 0.5f));
 
-            // 3. Unity UI Image에 적용
+            // Unity UI Image에 적용
             targetImage1.sprite = sprite;
             targetImage1.SetNativeSize(); // 이미지 원본 크기에 맞춤 (선택)
 
@@ -555,7 +555,7 @@ public class UIManager : Singleton<UIManager>
 
                 // YMODEM으로 전송
 
-                // 2. SerialPort 준비
+                // SerialPort 준비
                 var serial = new SerialPortManager();
                 serial.Open(portName: SerialPortManager.defaultPortName, baudRate: 921600);
 
@@ -575,7 +575,7 @@ public class UIManager : Singleton<UIManager>
                 }
                 finally
                 {
-                    // 4. 시리얼 포트 닫기
+                    // 시리얼 포트 닫기
                     serial.Close();
                 }
             }
@@ -593,7 +593,7 @@ public class UIManager : Singleton<UIManager>
 
                 // YMODEM으로 전송
 
-                // 2. SerialPort 준비
+                // SerialPort 준비
                 var serial = new SerialPortManager();
                 serial.Open(portName: SerialPortManager.defaultPortName, baudRate: 921600);
 
@@ -613,7 +613,7 @@ public class UIManager : Singleton<UIManager>
                 }
                 finally
                 {
-                    // 4. 시리얼 포트 닫기
+                    // 시리얼 포트 닫기
                     serial.Close();
                 }
             }
@@ -631,7 +631,7 @@ public class UIManager : Singleton<UIManager>
 
                 // YMODEM으로 전송
 
-                // 2. SerialPort 준비
+                // SerialPort 준비
                 var serial = new SerialPortManager();
                 serial.Open(portName: SerialPortManager.defaultPortName, baudRate: 921600);
 
@@ -651,7 +651,7 @@ public class UIManager : Singleton<UIManager>
                 }
                 finally
                 {
-                    // 4. 시리얼 포트 닫기
+                    // 시리얼 포트 닫기
                     serial.Close();
                 }
             }
